@@ -94,7 +94,7 @@ namespace SsmsHost
             }
             catch (Exception e)
             {
-                Ask("The add-in failed to load: " + e, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGICON.OLEMSGICON_CRITICAL);
+                Ask(Text, "The add-in failed to load: " + e, OLEMSGBUTTON.OLEMSGBUTTON_OK);
             }
         }
 
@@ -102,7 +102,7 @@ namespace SsmsHost
         public QueryWindowFrame NewQuery()
         {
             UIConnectionInfo info = ActiveFrame != null ? ActiveFrame.Editor.QueryExecutor.ConnectionStrategy.UIConnectionInfo?.Copy() : Connect(null);
-            var editor = new SqlScriptEditorControl(Connect, question => Ask(question, OLEMSGBUTTON.OLEMSGBUTTON_YESNOCANCEL, OLEMSGICON.OLEMSGICON_QUERY)) { Dock = DockStyle.Fill };
+            var editor = new SqlScriptEditorControl(Connect, question => Ask(Text, question, OLEMSGBUTTON.OLEMSGBUTTON_YESNOCANCEL)) { Dock = DockStyle.Fill };
             var frame = new QueryWindowFrame(this, _nextCookie++, "SQLQuery" + _nextQuery++ + ".sql", editor);
             if (info != null)
             {
@@ -112,7 +112,7 @@ namespace SsmsHost
                 }
                 catch (DbException e)
                 {
-                    Ask(e.Message, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGICON.OLEMSGICON_CRITICAL);
+                    Ask(Text, e.Message, OLEMSGBUTTON.OLEMSGBUTTON_OK);
                 }
             }
             _frames.Add(frame);
@@ -192,9 +192,9 @@ namespace SsmsHost
                 return dialog.ShowDialog(this) == DialogResult.OK ? dialog.ConnectionInfo : null;
         }
 
-        private DialogResult Ask(string text, OLEMSGBUTTON buttons, OLEMSGICON icon)
+        private DialogResult Ask(string title, string text, OLEMSGBUTTON buttons)
         {
-            using (var box = new MessageForm(Text, text, buttons))
+            using (var box = new MessageForm(title, text, buttons))
                 return box.ShowDialog(this);
         }
 
@@ -248,7 +248,7 @@ namespace SsmsHost
             }
             catch (DbException e)
             {
-                Ask(e.Message, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGICON.OLEMSGICON_CRITICAL);
+                Ask(Text, e.Message, OLEMSGBUTTON.OLEMSGBUTTON_OK);
             }
             RefreshActiveTab(this, EventArgs.Empty);
         }
@@ -277,8 +277,7 @@ namespace SsmsHost
         public int ShowMessageBox(uint dwCompRole, ref Guid rclsidComp, string pszTitle, string pszText, string pszHelpFile,
             uint dwHelpContextID, OLEMSGBUTTON msgbtn, OLEMSGDEFBUTTON msgdefbtn, OLEMSGICON msgicon, int fSysAlert, out int pnResult)
         {
-            using (var box = new MessageForm(pszTitle, pszText, msgbtn))
-                pnResult = (int)box.ShowDialog(this);
+            pnResult = (int)Ask(pszTitle, pszText, msgbtn);
             return VSConstants.S_OK;
         }
 

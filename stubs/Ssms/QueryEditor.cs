@@ -68,9 +68,6 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
             set { _query.Text = value; }
         }
 
-        /// <summary>What the last batch printed.</summary>
-        public string Results => _results.Text;
-
         /// <summary>Runs the window's text as one batch in the background; the window is executing until it ends.</summary>
         public void Execute()
         {

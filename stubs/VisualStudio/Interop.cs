@@ -51,7 +51,6 @@ namespace Microsoft.VisualStudio.Shell.Interop
     public enum OLEMSGICON
     {
         OLEMSGICON_CRITICAL = 1,
-        OLEMSGICON_QUERY = 2,
         OLEMSGICON_WARNING = 3,
         OLEMSGICON_INFO = 4
     }
