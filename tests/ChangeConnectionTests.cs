@@ -11,19 +11,26 @@ namespace SolreNor.Ssms.Tests
         private const string Change = "&Change Connection...";
         private const string Wait = "WAITFOR DELAY '00:01:00'";
 
+        // Checks those tabs in the picker, connects through the Connect dialog and reads the problems reported.
+        private static string Move(HostSession s, string server, string database, params QueryWindowFrame[] tabs)
+        {
+            Task run = s.ChangeConnection();
+            TabPickerForm picker = s.Dialog<TabPickerForm>();
+            s.Check(picker, tabs);
+            s.Click(picker, Change);
+            s.Connect(server, database);
+            string report = s.Answer();
+            run.Wait();
+            return report;
+        }
+
         [Fact]
         public void CheckedTabsMoveToTheNewServerBackInTheirDatabases()
         {
             using (var s = HostSession.Start())
             {
                 QueryWindowFrame sales = s.OpenTab("Sales"), finance = s.OpenTab("Finance"), archive = s.OpenTab("Archive");
-                Task run = s.ChangeConnection();
-                TabPickerForm picker = s.Dialog<TabPickerForm>();
-                s.Check(picker, sales, finance);
-                s.Click(picker, Change);
-                s.Connect("SQL02");
-                string report = s.Answer();
-                run.Wait();
+                string report = Move(s, "SQL02", null, sales, finance);
 
                 Assert.Equal("SQL02.Sales", s.Where(sales));
                 Assert.Equal("SQL02.master", s.Where(finance));
@@ -64,13 +71,7 @@ namespace SolreNor.Ssms.Tests
             using (var s = HostSession.Start())
             {
                 QueryWindowFrame archive = s.OpenTab("Archive"), reports = s.OpenTab("Reports"), payroll = s.OpenTab("Payroll");
-                Task run = s.ChangeConnection();
-                TabPickerForm picker = s.Dialog<TabPickerForm>();
-                s.Check(picker, archive, reports, payroll);
-                s.Click(picker, Change);
-                s.Connect("AZ01");
-                string report = s.Answer();
-                run.Wait();
+                string report = Move(s, "AZ01", null, archive, reports, payroll);
 
                 Assert.Equal("AZ01.Reports", s.Where(reports));
                 Assert.Contains("SQLQuery1.sql: database [Archive] doesn't exist on the new server; using [master].", report);
@@ -85,13 +86,7 @@ namespace SolreNor.Ssms.Tests
             using (var s = HostSession.Start())
             {
                 QueryWindowFrame archive = s.OpenTab("Archive"), reports = s.OpenTab("Reports");
-                Task run = s.ChangeConnection();
-                TabPickerForm picker = s.Dialog<TabPickerForm>();
-                s.Check(picker, archive, reports);
-                s.Click(picker, Change);
-                s.Connect("AZ01", "AppDb");
-                string report = s.Answer();
-                run.Wait();
+                string report = Move(s, "AZ01", "AppDb", archive, reports);
 
                 Assert.Equal("AZ01.Reports", s.Where(reports));
                 Assert.Equal("AZ01.AppDb", s.Where(archive));
