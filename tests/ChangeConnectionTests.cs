@@ -128,7 +128,7 @@ namespace SolreNor.Ssms.Tests
         }
 
         [Fact]
-        public void ACancelledConnectDialogChangesNothingAndADeclinedCommitKeepsTheOldSession()
+        public void ACancelledOrFailedConnectDialogChangesNothingAndADeclinedCommitKeepsTheOldSession()
         {
             using (var s = HostSession.Start())
             {
@@ -141,6 +141,12 @@ namespace SolreNor.Ssms.Tests
                 s.Click(picker, Change);
                 s.Click(HostSession.Until(() => s.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Connect to Server"))), "Cancel");
                 run.Wait();
+                Assert.Equal("SQL01.Sales", s.Where(two));
+                Assert.True(string.IsNullOrEmpty(s.Ui(() => s.Window.StatusText)));
+
+                // The Connect dialog tells why the server can't be reached; the run then ends as a cancelled one.
+                Assert.Contains("the server 'SQL99' was not found", Move(s, "SQL99", null, one, two));
+                Assert.Equal("SQL01.Sales", s.Where(one));
                 Assert.Equal("SQL01.Sales", s.Where(two));
                 Assert.True(string.IsNullOrEmpty(s.Ui(() => s.Window.StatusText)));
 

@@ -19,7 +19,7 @@ namespace SolreNor.Ssms.Tests
         {
             Assert.Null(SqlEditor.TryCreate(null));
             Assert.Null(SqlEditor.TryCreate(new UserControl()));
-            Assert.NotNull(SqlEditor.TryCreate(new SqlScriptEditorControl(_ => null, _ => DialogResult.Cancel)));
+            Assert.NotNull(SqlEditor.TryCreate(new SqlScriptEditorControl(_ => null, (text, buttons) => DialogResult.Cancel)));
             Assert.Null(SqlEditor.GetProperty(new UserControl(), "FrameView"));
             Assert.Null(SqlEditor.GetProperty(null, "Text"));
             Assert.Null(SqlEditor.GetProperty(new Broken(), "Value"));

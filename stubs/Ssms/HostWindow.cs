@@ -102,7 +102,7 @@ namespace SsmsHost
         public QueryWindowFrame NewQuery()
         {
             UIConnectionInfo info = ActiveFrame != null ? ActiveFrame.Editor.QueryExecutor.ConnectionStrategy.UIConnectionInfo?.Copy() : Connect(null);
-            var editor = new SqlScriptEditorControl(Connect, question => Ask(Text, question, OLEMSGBUTTON.OLEMSGBUTTON_YESNOCANCEL)) { Dock = DockStyle.Fill };
+            var editor = new SqlScriptEditorControl(Connect, (text, buttons) => Ask(Text, text, buttons)) { Dock = DockStyle.Fill };
             var frame = new QueryWindowFrame(this, _nextCookie++, "SQLQuery" + _nextQuery++ + ".sql", editor);
             if (info != null)
             {
@@ -201,6 +201,10 @@ namespace SsmsHost
         // The shown tab changed: the table hears of the one hidden and the one shown.
         private void ShowSelected()
         {
+            // Mono's TabControl shows a page only when its selected index changes, which an insert before the
+            // shown page or the shown page's removal doesn't do; so the well shows the selected page itself.
+            foreach (Control page in _well.TabPages)
+                page.Visible = page == _well.SelectedTab;
             QueryWindowFrame active = ActiveFrame;
             if (active == _shown)
                 return;
@@ -214,7 +218,11 @@ namespace SsmsHost
                     sink.OnBeforeDocumentWindowShow(active.Cookie, active.FirstShow ? 1 : 0, active);
             }
             if (active != null)
+            {
                 active.FirstShow = false;
+                // The shown editor takes the keyboard; otherwise typing goes on into the hidden one.
+                active.Editor.Controls["query"].Focus();
+            }
             RefreshActiveTab(this, EventArgs.Empty);
         }
 

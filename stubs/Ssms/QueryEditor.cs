@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.SqlServer.Management.Smo.RegSvrEnum;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using SsmsHost;
 
@@ -45,8 +46,8 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
         private readonly TextBox _results;
 
         /// <param name="promptForConnection">The host's Connect dialog, filled from the info given; null when cancelled.</param>
-        /// <param name="ask">The host's Yes / No / Cancel question.</param>
-        public SqlScriptEditorControl(Func<UIConnectionInfo, UIConnectionInfo> promptForConnection, Func<string, DialogResult> ask)
+        /// <param name="ask">The host's message box, with the buttons given.</param>
+        public SqlScriptEditorControl(Func<UIConnectionInfo, UIConnectionInfo> promptForConnection, Func<string, OLEMSGBUTTON, DialogResult> ask)
         {
             QueryExecutor = new QueryExecutor(new ConnectionStrategy(promptForConnection, ask));
             _query = new TextBox { Name = "query", Multiline = true, AcceptsReturn = true, AcceptsTab = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, MaxLength = 0 };
@@ -163,9 +164,10 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
     public sealed class ConnectionStrategy
     {
         private readonly Func<UIConnectionInfo, UIConnectionInfo> _promptForConnection;
-        private readonly Func<string, DialogResult> _ask;
+        private readonly Func<string, OLEMSGBUTTON, DialogResult> _ask;
+        private UIConnectionInfo _prompted;
 
-        internal ConnectionStrategy(Func<UIConnectionInfo, UIConnectionInfo> promptForConnection, Func<string, DialogResult> ask)
+        internal ConnectionStrategy(Func<UIConnectionInfo, UIConnectionInfo> promptForConnection, Func<string, OLEMSGBUTTON, DialogResult> ask)
         {
             _promptForConnection = promptForConnection;
             _ask = ask;
@@ -178,21 +180,30 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
         /// <summary>The Connect dialog, filled from the current connection; null when cancelled.</summary>
         public UIConnectionInfo PromptForConnectionInfo()
         {
-            return _promptForConnection(UIConnectionInfo);
+            return _prompted = _promptForConnection(UIConnectionInfo);
         }
 
         /// <summary>
         /// Connects the window with that info. A failed connection throws and leaves the old session as it
-        /// was; an open transaction is committed or rolled back first, as the user answers, and Cancel
+        /// was, and when the info came from the Connect dialog the user is told why; an open transaction is committed or rolled back first, as the user answers, and Cancel
         /// keeps the old session and returns false.
         /// </summary>
         public bool SetConnectionInfo(UIConnectionInfo info)
         {
             var session = new ServerConnection(info.ServerName, info.AdvancedOptions["DATABASE"]);
-            session.Open();
+            try
+            {
+                session.Open();
+            }
+            catch (DbException e) when (info == _prompted)
+            {
+                // SSMS's Connect dialog says why a connection failed before its caller hears of it.
+                _ask(e.Message, OLEMSGBUTTON.OLEMSGBUTTON_OK);
+                throw;
+            }
             if (Connection != null && Connection.TransactionCount > 0)
             {
-                DialogResult answer = _ask("There are uncommitted transactions. Do you wish to commit these transactions before changing the connection?");
+                DialogResult answer = _ask("There are uncommitted transactions. Do you wish to commit these transactions before changing the connection?", OLEMSGBUTTON.OLEMSGBUTTON_YESNOCANCEL);
                 if (answer == DialogResult.Cancel)
                 {
                     session.Close();
