@@ -185,8 +185,9 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
 
         /// <summary>
         /// Connects the window with that info. A failed connection throws and leaves the old session as it
-        /// was, and when the info came from the Connect dialog the user is told why; an open transaction is committed or rolled back first, as the user answers, and Cancel
-        /// keeps the old session and returns false.
+        /// was, and when the info came from the Connect dialog the user is told why; an open transaction
+        /// is committed or rolled back first, as the user answers, and Cancel keeps the old session and
+        /// returns false.
         /// </summary>
         public bool SetConnectionInfo(UIConnectionInfo info)
         {
