@@ -95,8 +95,8 @@ namespace SolreNor.Ssms
             if (editor == null)
             {
                 // The reopen didn't land in a tab we can reach. The text isn't lost - put it
-                // on the clipboard so Ctrl+V gets it back.
-                Clipboard.SetText(text);
+                // on the clipboard so Ctrl+V gets it back. Clipboard.SetText rejects an empty text.
+                if (text.Length > 0) Clipboard.SetText(text);
                 Log.Write("tab history: reopen " + entry.Id + ": no new query window, copied to clipboard");
                 Shell.ShowMessage(_package, Title,
                     "No new query window was opened, so the text of \"" + entry.Name

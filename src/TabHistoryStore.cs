@@ -44,6 +44,8 @@ namespace SolreNor.Ssms
         // went away is not saved again and again.
         private readonly Dictionary<string, string> _lastHashByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly object _sync = new object();
+        // The time of the last Id given out, so saves inside one clock tick still get Ids of their own.
+        private DateTime _lastSavedAt;
 
         /// <summary>Store one version. Returns null for a blank document or one identical to the last saved of the same tab.</summary>
         public TabHistoryEntry Save(string path, string server, string database, string text)
@@ -56,17 +58,22 @@ namespace SolreNor.Ssms
             // Null and empty paths share one key, so untitled tabs are compared against each other
             // for duplicates.
             string key = path ?? string.Empty;
+            string previous;
+            DateTime now;
             lock (_sync)
             {
-                string previous;
                 if (_lastHashByPath.TryGetValue(key, out previous) && previous == hash)
                     return null;
                 // The hash is recorded before the files are written; if the write then throws, the
-                // same text is skipped next time as if it had been saved.
+                // previous hash is put back, so the same text is saved next time.
                 _lastHashByPath[key] = hash;
+                // Ids go to the millisecond, so each save is at least one millisecond after the last.
+                now = DateTime.Now;
+                if (now < _lastSavedAt.AddMilliseconds(1))
+                    now = _lastSavedAt.AddMilliseconds(1);
+                _lastSavedAt = now;
             }
 
-            DateTime now = DateTime.Now;
             var entry = new TabHistoryEntry
             {
                 // fff keeps two tabs closing in the same second apart, and a list that stays sorted.
@@ -82,19 +89,33 @@ namespace SolreNor.Ssms
             entry.TextFile = System.IO.Path.Combine(Folder, entry.Id + ".sql");
             entry.MetaFile = System.IO.Path.Combine(Folder, entry.Id + ".meta");
 
-            Directory.CreateDirectory(Folder);
-            // The .sql file is written before the .meta, so a crash between them leaves a text
-            // file without metadata, which Prune clears after an hour.
-            File.WriteAllText(entry.TextFile, text, new UTF8Encoding(true));
-            File.WriteAllLines(entry.MetaFile, new[]
+            try
             {
-                "closedAt=" + now.ToString("o", CultureInfo.InvariantCulture),
-                "path=" + OneLine(path),
-                "server=" + OneLine(server),
-                "database=" + OneLine(database),
-                "hash=" + hash,
-                "lines=" + entry.Lines.ToString(CultureInfo.InvariantCulture),
-            }, Encoding.UTF8);
+                Directory.CreateDirectory(Folder);
+                // The .sql file is written before the .meta, so a crash between them leaves a text
+                // file without metadata, which Prune clears after an hour.
+                File.WriteAllText(entry.TextFile, text, new UTF8Encoding(true));
+                File.WriteAllLines(entry.MetaFile, new[]
+                {
+                    "closedAt=" + now.ToString("o", CultureInfo.InvariantCulture),
+                    "path=" + OneLine(path),
+                    "server=" + OneLine(server),
+                    "database=" + OneLine(database),
+                    "hash=" + hash,
+                    "lines=" + entry.Lines.ToString(CultureInfo.InvariantCulture),
+                }, Encoding.UTF8);
+            }
+            catch
+            {
+                lock (_sync)
+                {
+                    if (previous == null)
+                        _lastHashByPath.Remove(key);
+                    else
+                        _lastHashByPath[key] = previous;
+                }
+                throw;
+            }
             return entry;
         }
 

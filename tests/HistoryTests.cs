@@ -108,6 +108,10 @@ namespace SolreNor.Ssms.Tests
             store.Delete(second);
             Assert.Equal(new[] { first.Id }, store.List().Select(e => e.Id));
             Assert.False(File.Exists(second.TextFile));
+
+            // Tabs that close in one burst, inside one clock tick, each keep their own files.
+            var burst = Enumerable.Range(0, 10).Select(i => store.Save("b" + i + ".sql", "SQL01", "Sales", "SELECT " + i)).ToList();
+            Assert.Equal(burst.Select(e => "SELECT " + e.Name[1]), burst.Select(store.ReadText));
         }
 
         [Fact]
