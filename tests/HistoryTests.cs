@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SsmsHost;
@@ -63,7 +62,6 @@ namespace SolreNor.Ssms.Tests
 
                 QueryWindowFrame newer = s.OpenTab("Sales", "SELECT 'newer'");
                 s.Ui(() => s.Window.CloseFrame(older));
-                Thread.Sleep(20);
                 s.Ui(() => s.Window.CloseFrame(newer));
                 s.OpenTab("Sales");
                 s.Menu("Reopen Closed Tab").Wait();
@@ -101,7 +99,6 @@ namespace SolreNor.Ssms.Tests
             Assert.Null(store.Save("a.sql", "SQL01", "Sales", " \r\n\t"));
             TabHistoryEntry first = store.Save("a.sql", "SQL01", "Sales", "SELECT 1");
             Assert.Null(store.Save("A.SQL", "SQL01", "Sales", "SELECT 1"));
-            Thread.Sleep(20);
             TabHistoryEntry second = store.Save("a.sql", "SQL01", "Sales", "SELECT 2");
             Assert.Equal(new[] { second.Id, first.Id }, store.List().Select(e => e.Id));
 
@@ -111,7 +108,7 @@ namespace SolreNor.Ssms.Tests
 
             // Tabs that close in one burst, inside one clock tick, each keep their own files.
             var burst = Enumerable.Range(0, 10).Select(i => store.Save("b" + i + ".sql", "SQL01", "Sales", "SELECT " + i)).ToList();
-            Assert.Equal(burst.Select(e => "SELECT " + e.Name[1]), burst.Select(store.ReadText));
+            Assert.Equal(Enumerable.Range(0, 10).Select(i => "SELECT " + i), burst.Select(store.ReadText));
         }
 
         [Fact]
