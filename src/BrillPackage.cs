@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Threading;
-using OLEM = Microsoft.VisualStudio.Shell.OleMenuCommandService;
 
 namespace SolreNor.Ssms
 {
@@ -45,7 +44,7 @@ namespace SolreNor.Ssms
             // switch has to happen before either of them.
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 
-            if (await GetServiceAsync(typeof(IMenuCommandService)) is OLEM commandService)
+            if (await GetServiceAsync(typeof(IMenuCommandService)) is OleMenuCommandService commandService)
             {
                 AddCommand(commandService, ChangeConnectionForTabsCommandId, BulkConnectionChanger.Title,
                     () => new BulkConnectionChanger(this, LinkedTabs).Run());
@@ -111,7 +110,7 @@ namespace SolreNor.Ssms
             base.Dispose(disposing);
         }
 
-        private void AddCommand(OLEM commandService, int commandId, string title, Action run)
+        private void AddCommand(OleMenuCommandService commandService, int commandId, string title, Action run)
         {
             commandService.AddCommand(new System.ComponentModel.Design.MenuCommand(
                 delegate
