@@ -78,7 +78,7 @@ namespace SolreNor.Ssms
                 {
                     int removed = _tabHistoryStore.Prune();
                     if (removed > 0)
-                        Log.Write($"tab history: removed {removed} file(s) older than {60} days");
+                        Log.Write($"tab history: removed {removed} file(s) older than {TabHistoryStore.KeepDays} days");
                 }
                 catch (Exception e)
                 {

@@ -223,7 +223,7 @@ namespace SolreNor.Ssms
                 AutoSize = true,
                 Anchor = AnchorStyles.Left,
                 ForeColor = SystemColors.GrayText,
-                Text = string.Format("Kept for {0} days.", 60)
+                Text = string.Format("Kept for {0} days.", TabHistoryStore.KeepDays)
             };
             var buttonRow = new TableLayoutPanel
             {
