@@ -48,11 +48,11 @@ namespace SolreNor.Ssms
             {
                 AddCommand(commandService, ChangeConnectionForTabsCommandId, BulkConnectionChanger.Title,
                     () => new BulkConnectionChanger(this, LinkedTabs).Run());
-                AddCommand(commandService, TabHistoryCommandId, "Tab History",
+                AddCommand(commandService, TabHistoryCommandId, TabHistory.Title,
                     () => new TabHistory(this, _tabHistoryStore).ShowHistory());
                 // Shares the title with the history command, so errors from both appear under the
                 // same message box caption.
-                AddCommand(commandService, ReopenClosedTabCommandId, "Tab History",
+                AddCommand(commandService, ReopenClosedTabCommandId, TabHistory.Title,
                     () => new TabHistory(this, _tabHistoryStore).ReopenLast());
             }
 

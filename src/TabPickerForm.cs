@@ -22,7 +22,7 @@ namespace SolreNor.Ssms
         {
             _linkedTabs = linkedTabs;
 
-            Text = "Change Connection for Multiple Tabs";
+            Text = BulkConnectionChanger.Title;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.Sizable;
             MinimizeBox = false;
